@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace AmpPRO
+{
+    public class App : Application
+    {
+        public App()
+        {
+        }
+    }
+}
