@@ -85,6 +85,8 @@ namespace AmpPRO
 
         public MainWindow()
         {
+            splashScreen = new SplashWindow();
+            splashScreen.Show();
             bc = new BrushConverter();
             InitializeComponent();
             // About starts with its hover image and highlighted label, matching the About page
@@ -128,8 +130,8 @@ namespace AmpPRO
 
         private void mainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            LogFile.WriteToLog("   ================================***=========================================   ");
-            LogFile.WriteToLog("AmpPRO App started.");
+            WriteToLog("   ================================***=========================================   ");
+            WriteToLog("AmpPRO App started.");
 
             // This must be built before the first LoadMainWindow call, which indexes SideButtons.
             SideButtons = new System.Windows.Controls.Button[] {btnSideButton1,btnSideButton2,btnSideButton3,btnSideButton4,btnSideButton5,btnSideButton6,};
@@ -147,6 +149,7 @@ namespace AmpPRO
             CurrentSelection = MainWindows.About;
             LoadMainWindow(CurrentSelection);
             StartSilentAppUpdateCheck();
+            splashScreen.Close();
         }
 
         void UsbUpdate(byte type, byte[] inData)
@@ -499,73 +502,4 @@ namespace AmpPRO
 
 
     }
-    #region Mcuboot Image Parsing
-
-    /// <summary>
-    /// Metadata for a firmware image, filled in field by field from outside this class.
-    /// </summary>
-    public class McubootInfo
-    {
-        public enum ImageType { RESERVED, DSP_LOADER_FILE, FILESYSTEM, RELEASE};
-        public string file_name;
-        public uint image_size;
-        public uint load_address;
-        public byte version_major;
-        public byte version_minor;
-        public ushort version_revision;
-        public uint version_build_num;
-        public uint header_size;
-        public ushort protected_tlv_length;
-        public bool encrypted_aes256;
-        public bool encrypted_aes128;
-        public string image_name;
-        public ImageType image_type;
-        public ulong fs_block_count;
-        public byte[] sha256;
-        public byte[] aes_wrapped_key;
-        public byte[] public_key_hash;
-        public byte[] rsa2048_hash_out;
-        public FileInfo FileInfo {get; set;}
-
-        public McubootInfo() { }
-
-        /// <summary>
-        /// Resets all fields except FileInfo. Hash and key arrays become null, not empty.
-        /// </summary>
-        public void Clear()
-        {
-            file_name = "";
-            image_size = 0;
-            load_address = 0;
-            version_major = 0;
-            version_minor = 0;
-            version_revision = 0;
-            version_build_num = 0;
-            header_size = 0;
-            protected_tlv_length = 0;
-            encrypted_aes256 = false;
-            encrypted_aes128 = false;
-            image_name = "";
-            image_type = ImageType.RESERVED;
-            fs_block_count = 0;
-            sha256 = null;
-            aes_wrapped_key = null;
-            public_key_hash = null;
-            rsa2048_hash_out = null;
-        }
-
-        /// <summary>
-        /// Load address is printed as uppercase hex without padding: 65536 gives "0x10000". Version
-        /// 1, 2, 3 with build 45 gives "1.2.3(Build 45)". Hashes, keys and flags are not printed.
-        /// </summary>
-        public override string ToString()
-        {
-            return "\r\nImage Name  - " + image_name + "\r\n  Filename  - " + file_name + "\r\n" +
-                string.Format("  Load addr - 0x{0:X}\r\n", load_address) +
-                string.Format("  Size      - {0} bytes\r\n", image_size) +
-                string.Format("  Version   - {0}.{1}.{2}(Build {3})", version_major, version_minor, version_revision, version_build_num);
-        }
-    }
-
-    #endregion Mcuboot Image Parsing
 }

@@ -1,4 +1,3 @@
-using System.Windows.Controls;
 using static AmpPRODev.AmpPRODevice;
 
 namespace AmpPRODev
@@ -24,6 +23,53 @@ namespace AmpPRODev
         /// type carries a USB_event_Type value cast to byte.
         /// </summary>
         public delegate void APUpdate(APModules mod, byte type);
+
+        /// <summary>
+        /// The AP4 options that the Configure page reads and changes, each equal to the command
+        /// key it stands for: a value is its GET key (its SET key is the value + 1), an
+        /// availability its AVAIL key, and a list of choices its GET_AVAIL key.
+        /// </summary>
+        public enum AP4_Options_value_enum
+        {
+            MIN_VOL = AP4Options.AP4OptionsCommandKeys.AP4_MIN_VOL_PERCENT_GET,
+            MIN_VOL_ENABLED = AP4Options.AP4OptionsCommandKeys.AP4_MIN_VOL_PERCENT_AVAIL,
+            CENTER_CH_VOL = AP4Options.AP4OptionsCommandKeys.AP4_CENTER_CHANNEL_VOLUME_PERCENT_GET,
+            CENTER_CH_VOL_ENABLED = AP4Options.AP4OptionsCommandKeys.AP4_CENTER_CHANNEL_VOL_PERCENT_AVAIL,
+            chimes = AP4Options.AP4OptionsCommandKeys.AP4_CHIMES_ENABLE_GET,
+            chimes_enabled = AP4Options.AP4OptionsCommandKeys.AP4_CHIME_RETENTION_AVAIL,
+            Front_Chimes = AP4Options.AP4OptionsCommandKeys.AP4_FRONT_CHIME_ENABLE_GET,
+            Front_Chimes_En = AP4Options.AP4OptionsCommandKeys.AP4_FRONT_CHIME_RETENTION_AVAIL,
+            Rear_Chimes = AP4Options.AP4OptionsCommandKeys.AP4_REAR_CHIME_ENABLE_GET,
+            Rear_Chimes_En = AP4Options.AP4OptionsCommandKeys.AP4_REAR_CHIME_RETENTION_AVAIL,
+            output_chimes_vol = AP4Options.AP4OptionsCommandKeys.AP4_CHIME_VOL_PERCENT_GET,
+            output_chimes_vol_enabled = AP4Options.AP4OptionsCommandKeys.AP4_CHIME_VOL_PERCENT_AVAIL,
+            voice_retain = AP4Options.AP4OptionsCommandKeys.AP4_VOICE_RETENTION_ENABLE_GET,
+            voice_retain_enabled = AP4Options.AP4OptionsCommandKeys.AP4_VOICE_RETENTION_AVAIL,
+            audio_overlay_vol = AP4Options.AP4OptionsCommandKeys.AP4_AUDIO_OVERLAY_PERCENT_GET,
+            audio_overlay_vol_enabled = AP4Options.AP4OptionsCommandKeys.AP4_AUDIO_OVERLAY_PERCENT_AVAIL,
+            handsfree_vol = AP4Options.AP4OptionsCommandKeys.AP4_HANDSFREE_VOLUME_ADJUST_GET,
+            handsfree_vol_enabled = AP4Options.AP4OptionsCommandKeys.AP4_HANDSFREE_VOLUME_ADJUST_AVAIL,
+            output_front_chimes_vol = AP4Options.AP4OptionsCommandKeys.AP4_FRONT_CHIME_VOLUME_ADJUST_GET,
+            output_chimes_adj_enabled = AP4Options.AP4OptionsCommandKeys.AP4_FRONT_CHIME_VOLUME_ADJUST_AVAIL,
+            output_rear_chimes_vol = AP4Options.AP4OptionsCommandKeys.AP4_REAR_CHIME_VOLUME_ADJUST_GET,
+            output_rear_chimes_vol_enabled = AP4Options.AP4OptionsCommandKeys.AP4_REAR_CHIME_VOLUME_ADJUST_AVAIL,
+            EQ_3BAND = AP4Options.AP4OptionsCommandKeys.AP4_3BAND_EQ_AVAIL,
+            EQ_2BAND_BASSTREB = AP4Options.AP4OptionsCommandKeys.AP4_2BAND_EQ_AVAIL,
+            EQ_1BAND_BASS = AP4Options.AP4OptionsCommandKeys.AP4_1BAND_EQ_AVAIL,
+            EQ_3BAND_EN = AP4Options.AP4OptionsCommandKeys.AP4_3BEQ_ENABLE_GET,
+            EQ_3BAND_BASS_F = AP4Options.AP4OptionsCommandKeys.AP4_BASS_FREQ_GET,
+            EQ_3BAND_BASS_Q = AP4Options.AP4OptionsCommandKeys.AP4_BASS_Q_FACTOR_GET,
+            EQ_3BAND_MID_F = AP4Options.AP4OptionsCommandKeys.AP4_MID_FREQ_GET,
+            EQ_3BAND_MID_Q = AP4Options.AP4OptionsCommandKeys.AP4_MID_Q_FACTOR_GET,
+            EQ_3BAND_TREB_F = AP4Options.AP4OptionsCommandKeys.AP4_TREB_FREQ_GET,
+            EQ_3BAND_TREB_Q = AP4Options.AP4OptionsCommandKeys.AP4_TREB_Q_FACTOR_GET,
+            EQ_AVAIL_FREQS_BASS = AP4Options.AP4OptionsCommandKeys.AP4_GET_AVAIL_BASS_FREQ,
+            EQ_AVAIL_FREQS_MID = AP4Options.AP4OptionsCommandKeys.AP4_GET_AVAIL_MID_FREQ,
+            EQ_AVAIL_FREQS_TREB = AP4Options.AP4OptionsCommandKeys.AP4_GET_AVAIL_TREB_FREQ,
+            EQ_AVAIL_Q_BASS = AP4Options.AP4OptionsCommandKeys.AP4_GET_AVAIL_BASS_Q,
+            EQ_AVAIL_Q_MID = AP4Options.AP4OptionsCommandKeys.AP4_GET_AVAIL_MID_Q,
+            EQ_AVAIL_Q_TREB = AP4Options.AP4OptionsCommandKeys.AP4_GET_AVAIL_TREB_Q,
+        }
 
         private APModulesObj Modules;
 
@@ -138,7 +184,7 @@ namespace AmpPRODev
                     {
                         // In bootloader mode the options module is neither created nor listed, but
                         // the UI is still notified below.
-                        if (USB.UsbComm.GetDeviceMode() != USB.UsbComm.DeviceMode.Bootloader)
+                        if (USB.UsbComm.GetDeviceMode() != USB.UsbComm.DeviceMode.BOOTLOADER)
                         {
                             if (Modules.AP4 == null)
                             {

@@ -228,13 +228,13 @@ namespace AmpPRO.Pages
         }
 
         /// <summary>
-        /// AmpUpdate carries the progress bar value. FlashComplete carries a CompleteStatus cast to
+        /// Progress carries the progress bar value. FlashComplete carries a CompleteStatus cast to
         /// int. Values not listed show no message, but the UI is still reset and IsUpdating
         /// cleared.
         /// </summary>
         private void UpdateStatus(FirmwareUpdater.StatusType type, int val)
         {
-            if (type == FirmwareUpdater.StatusType.AmpUpdate)
+            if (type == FirmwareUpdater.StatusType.Progress)
             {
                 pb_progress.Value = val;
             }
