@@ -149,6 +149,7 @@ namespace AmpPRO.Tests
             DeviceSends(0xAB, 0x0A, 0x00, 0x02, 2, 3);
             WaitUntil(() => !device.Get_Rx_PendingState(Mod, (int)Opt.EQ_3BAND_BASS_F));
             device.SetValue(Mod, (int)Opt.EQ_3BAND_BASS_F + 1, AP4Options.EqFreq.FREQ_100HZ);
+            WaitUntil(() => USBDriver.SentToDevice(ApplicationPath).Count == 6);
 
             DeviceSends(0xAB, 0x0A, 0x00, 0x02, 13, 5);
 
@@ -162,6 +163,7 @@ namespace AmpPRO.Tests
         {
             Connect(ApplicationPath);
             Assert.True(device.isModuleAvailable(Mod));
+            WaitUntil(() => USBDriver.SentToDevice(ApplicationPath).Count == 1);
 
             USBDriver.UnplugAll();
             UsbComm.CheckForConnectionFromList();
