@@ -38,6 +38,19 @@ namespace USB
         }
 
         /// <summary>
+        /// Unplugs this device; reads waiting on it fail.
+        /// </summary>
+        public static void Unplug(string path)
+        {
+            lock (DevicesLock)
+            {
+                Device device = Plugged.Single(d => d.Path == path);
+                device.Unplugged.Cancel();
+                Plugged.Remove(device);
+            }
+        }
+
+        /// <summary>
         /// Unplugs every device; reads waiting on them fail.
         /// </summary>
         public static void UnplugAll()

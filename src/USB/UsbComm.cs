@@ -44,7 +44,7 @@ namespace USB
         private static volatile USBHID Connection;
         private static volatile bool Reading;
         private static int ConnectedEntry = -1;
-        private static int ConnectedDeviceNumber = -1;
+        private static string ConnectedUid = "";
         private static volatile string ConnectedPid = "";
         private static volatile DeviceMode Mode;
 
@@ -97,20 +97,21 @@ namespace USB
 
         /// <summary>
         /// Connects to the first supported device that is plugged in. A device other than the one
-        /// connected now, or one whose reading has failed, ends the old connection first.
+        /// connected now, or one whose reading has failed, ends the old connection first. Devices
+        /// are told apart by their uid, which stays when other HID devices come and go.
         /// </summary>
         public static void CheckForConnectionFromList()
         {
             for (int entry = 0; entry < SupportedDevices.Length; entry++)
             {
                 var device = SupportedDevices[entry];
-                List<int> deviceNumbers = new List<int>();
-                if (USBHID.getDeviceList(device.Vid, device.Pid, deviceNumbers, null) == 0)
+                List<string> deviceUids = new List<string>();
+                if (USBHID.getDeviceList(device.Vid, device.Pid, null, deviceUids) == 0)
                 {
                     continue;
                 }
 
-                if (Connection != null && Reading && ConnectedEntry == entry && ConnectedDeviceNumber == deviceNumbers[0])
+                if (Connection != null && Reading && ConnectedEntry == entry && ConnectedUid == deviceUids[0])
                 {
                     return;
                 }
@@ -124,7 +125,7 @@ namespace USB
                 Mode = device.Mode;
                 ConnectedPid = device.Pid;
                 ConnectedEntry = entry;
-                ConnectedDeviceNumber = hid.deviceNumber;
+                ConnectedUid = deviceUids[0];
                 Reading = true;
                 Connection = hid;
                 new Thread(() => ReadReports(hid)) { IsBackground = true, Name = "UsbComm reader" }.Start();

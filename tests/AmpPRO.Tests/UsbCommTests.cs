@@ -7,6 +7,8 @@ namespace AmpPRO.Tests
     [Collection("UsbComm")]
     public class UsbCommTests : UsbTestBase
     {
+        private const string UnlistedPath = @"\\?\hid#vid_04d8&pid_0fff#7&2c3d4e5f&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+
         [Fact]
         public void PluggingInAListedDeviceConnectsIt()
         {
@@ -70,9 +72,22 @@ namespace AmpPRO.Tests
         }
 
         [Fact]
+        public void AnotherHidDeviceLeavingKeepsTheConnection()
+        {
+            USBDriver.PlugIn(UnlistedPath);
+            Connect(ApplicationPath);
+
+            USBDriver.Unplug(UnlistedPath);
+            UsbComm.CheckForConnectionFromList();
+
+            Assert.True(UsbComm.IsConnected());
+            Assert.Equal(new[] { "0:01" }, Events);
+        }
+
+        [Fact]
         public void ADeviceWhosePidIsNotListedIsNotConnected()
         {
-            Connect(@"\\?\hid#vid_04d8&pid_0fff#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}");
+            Connect(UnlistedPath);
 
             Assert.False(UsbComm.IsConnected());
             Assert.Empty(Events);
