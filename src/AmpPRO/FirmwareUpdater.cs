@@ -307,6 +307,7 @@ namespace AmpPRO
               if (USB.UsbComm.GetDeviceMode() != USB.UsbComm.DeviceMode.BOOTLOADER)
                 {
                     Console.WriteLine("Failed to switch to bootloader");
+                    fs.Close();
                     e.Result = CompleteStatus.FailedSwitchApp;
                     return;
                 }
@@ -318,6 +319,7 @@ namespace AmpPRO
             if (!ValidateFile(UpdateDeviceName, fs, ref UpdateFileAppVersionStr)) //check if we are updating the right file.
             {
                 Console.WriteLine("Failed to validate file");
+                fs.Close();
                 e.Result = CompleteStatus.InvalidTarget;
                 return;
             }
@@ -329,6 +331,7 @@ namespace AmpPRO
             if (MessageBox.Show("Curernt Version: " + CurrentVersion + "\nNew Version: " + UpdateFileAppVersionStr + "\nDo you want to update?", "Firmware Update",
           MessageBoxButton.YesNo) == MessageBoxResult.No)
             {
+                fs.Close();
                 e.Result = CompleteStatus.UserCanceled;
                 return;
             }
@@ -424,7 +427,7 @@ namespace AmpPRO
 
             if (FlashDataAckSignal.WaitOne(5 * 10000))
             {
-                return 0;
+                return FlashDataAck;
             }
 
             return FlashDataAck;
@@ -467,6 +470,7 @@ namespace AmpPRO
             if (!ValidateFile(UpdateDeviceName, fs, ref UpdateFileAppVersionStr))
             {
                 Console.WriteLine("Failed to validate file");
+                fs.Close();
                 e.Result = CompleteStatus.InvalidTarget;
                 return;
             }
@@ -477,6 +481,7 @@ namespace AmpPRO
             if (MessageBox.Show("Curernt Version: " + CurrentVersion + "\nNew Version: " + UpdateFileAppVersionStr + "\nDo you want to update?", "Firmware Update",
           MessageBoxButton.YesNo) == MessageBoxResult.No)
             {
+                fs.Close();
                 e.Result = CompleteStatus.UserCanceled;
                 return;
             }
@@ -586,7 +591,7 @@ namespace AmpPRO
             USB.UsbComm.Send(sendBuf);
             if (EraseFlashAckSignal.WaitOne(10 * 1000))
             {
-                return 0;
+                return EraseChipAck;
             }
             else
             {
@@ -646,7 +651,7 @@ namespace AmpPRO
 
             if (FlashDataAckSignal.WaitOne(5 * 10000))
             {
-                return 0;
+                return FlashDataAck;
             }
 
             return FlashDataAck;

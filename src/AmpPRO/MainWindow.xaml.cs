@@ -222,8 +222,13 @@ namespace AmpPRO
                         break;
                 }
             }
-            catch(Exception)
-            { System.Console.WriteLine("SideClicked exception"); }
+            catch(Exception ex)
+            {
+                System.Console.WriteLine("SideClicked exception");
+                // The page did not change, so no side button stays highlighted.
+                SetAllSideButtonsDefaultTextColor();
+                MessageBox.Show(ex.Message, "AmpPRO");
+            }
         }
         private void MenuBtnSelection(object sender, RoutedEventArgs e)
         {
@@ -299,7 +304,8 @@ namespace AmpPRO
             }
             ChangeMenuItemAndSubMenuItem(sel);
             // Visibility reset first hides everything and blanks every label. Only the entries
-            // this page returns are shown again.
+            // this page returns are shown again. A sole side button is highlighted as the page
+            // shown; with several, none is until one is clicked.
             SetAllSideButtonsVisibility(false);
             SetAllSideButtonsDefaultTextColor();
             if (sideButtons != null)
@@ -310,8 +316,11 @@ namespace AmpPRO
                 {
                     SideButtons[i].Visibility = Visibility.Visible;
                     SideButtons[i].Content = sideButtons[i];
-                    SideButtons[i].Background = (Brush)FillBackground(bgImg_hover);
-                    SideButtons[i].Foreground = (Brush)bc.ConvertFrom(TextColor);
+                    if (sideButtons.Length == 1)
+                    {
+                        SideButtons[i].Background = (Brush)FillBackground(bgImg_hover);
+                        SideButtons[i].Foreground = (Brush)bc.ConvertFrom(TextColor);
+                    }
                 }
             }
         }

@@ -187,6 +187,11 @@ namespace AmpPRO
                 using (SHA256 sha256 = SHA256.Create())
                 {
                     sha256.ComputeHash(release_file_bytes, 0, protected_image_size);
+                    if (m_file_info.sha256 == null || m_file_info.sha256.Length < sha256.Hash.Length)
+                    {
+                        Console.WriteLine("The image trailer holds no complete SHA256.");
+                        return false;
+                    }
                     for (int i = 0; i < sha256.Hash.Length; ++i)
                     {
                         if (sha256.Hash[i] != m_file_info.sha256[i])

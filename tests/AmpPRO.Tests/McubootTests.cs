@@ -29,9 +29,11 @@ namespace AmpPRO.Tests
 
         /// <summary>
         /// An unsigned MCUboot image: a 32-byte header, 64 image bytes, the protected TLVs with
-        /// name, type and block count, and the unprotected TLVs with the SHA-256 of all before.
+        /// name, type and block count, and the unprotected TLVs with the SHA-256 of all before
+        /// (or the first hashLength bytes of it, as a TLV of type hashType).
         /// </summary>
-        private static byte[] Image(byte[] imageType = null, uint headerMagic = 0x96f3b83d, ushort unprotectedMagic = 0x6907)
+        private static byte[] Image(byte[] imageType = null, uint headerMagic = 0x96f3b83d, ushort unprotectedMagic = 0x6907,
+            byte hashType = 0x10, int hashLength = 32)
         {
             byte[] prot = TlvArea(0x6908, Tlv(0xA0, Encoding.UTF8.GetBytes("AmpApp"))
                 .Concat(Tlv(0xA1, imageType ?? BitConverter.GetBytes(3u)))
@@ -47,7 +49,7 @@ namespace AmpPRO.Tests
                 .Concat(BitConverter.GetBytes(45u))
                 .Concat(new byte[4]).ToArray();
             byte[] signed = header.Concat(Enumerable.Range(0, 64).Select(i => (byte)i)).Concat(prot).ToArray();
-            return signed.Concat(TlvArea(unprotectedMagic, Tlv(0x10, SHA256.HashData(signed)))).ToArray();
+            return signed.Concat(TlvArea(unprotectedMagic, Tlv(hashType, SHA256.HashData(signed).Take(hashLength).ToArray()))).ToArray();
         }
 
         [Fact]
@@ -96,6 +98,16 @@ namespace AmpPRO.Tests
             byte[] image = Image();
             image[40] ^= 0xFF;
             File.WriteAllBytes(path, image);
+
+            Assert.False(new Mcuboot(path).Process());
+        }
+
+        [Theory]
+        [InlineData((byte)0x01, 32)]
+        [InlineData((byte)0x10, 16)]
+        public void ProcessRefusesAnImageWithoutACompleteHash(byte hashType, int hashLength)
+        {
+            File.WriteAllBytes(path, Image(hashType: hashType, hashLength: hashLength));
 
             Assert.False(new Mcuboot(path).Process());
         }

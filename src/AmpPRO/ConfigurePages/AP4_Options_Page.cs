@@ -101,6 +101,7 @@ namespace AmpPRO.ConfigurePages
             // When the module is not available, no row is changed.
             if (!APDev.isModuleAvailable(mod))
             {
+                UpdatingValues = false;
                 return;
             }
 
@@ -1100,6 +1101,7 @@ namespace AmpPRO.ConfigurePages
 
             if (!APDev.isModuleAvailable(mod))
             {
+                UpdatingValues = false;
                 return;
             }
 

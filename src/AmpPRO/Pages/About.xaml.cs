@@ -69,8 +69,10 @@ namespace AmpPRO.Pages
                     }
                     else if (HwVerArry.Length == 2)
                         lblHardwareVersion.Content = String.Format("{0:D2}.{1:D2}", HwVerArry[0], HwVerArry[1]);
-                    else
+                    else if (HwVerArry.Length == 1)
                         lblHardwareVersion.Content = String.Format("{0}", HwVerArry[0]);
+                    else
+                        lblHardwareVersion.Content = "xx";
                 }
                 else
                 {
@@ -89,19 +91,23 @@ namespace AmpPRO.Pages
         }
 
         /// <summary>
-        /// This runs from Updater's USB handling, so the values are copied here and the labels are
-        /// updated through the Dispatcher. If a newer callback arrives before Refresh runs, Refresh
-        /// shows the newer values.
+        /// This runs from Updater's USB handling, so the values are copied here and handed to the
+        /// UI thread through the Dispatcher, which stores them together and updates the labels. A
+        /// Refresh on the UI thread therefore never sees the fields of two different callbacks.
         /// </summary>
         public void NewUpdaterInfo()
         {
-            appVerArry = updaterMod.GetAppVersion();
-            HwVerArry = updaterMod.GetHardwareVersion();
-            productName = updaterMod.GetProductName();
-            UseNewMsgStruct = updaterMod.GetIfNewMsgStruct();
+            byte[] appVer = updaterMod.GetAppVersion();
+            byte[] hwVer = updaterMod.GetHardwareVersion();
+            string name = updaterMod.GetProductName();
+            bool newMsgStruct = updaterMod.GetIfNewMsgStruct();
 
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                appVerArry = appVer;
+                HwVerArry = hwVer;
+                productName = name;
+                UseNewMsgStruct = newMsgStruct;
                 Refresh();
             }));
         }

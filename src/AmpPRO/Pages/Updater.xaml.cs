@@ -176,18 +176,24 @@ namespace AmpPRO.Pages
                 if (fileDialog.ShowDialog() == true)
                 {
                     string currVersion = "";
-                    // The format depends on how AppVersion was filled. In bootloader mode it holds
-                    // UTF-8 text. Three bytes come from a V1 reply, e.g. {1,2,3} gives "01.02.03".
-                    // Otherwise the first two bytes are big-endian, e.g. {0x01,0x2C} gives "300".
+                    // The format depends on how AppVersion was filled. A 0xfb or 0xfc bootloader
+                    // reply leaves UTF-8 text. Three bytes come from a V1 reply, e.g. {1,2,3} gives
+                    // "01.02.03". One byte, as an older bootloader's 0xf0 reply can give, is shown
+                    // as is. Otherwise the first two bytes are big-endian, e.g. {0x01,0x2C} gives
+                    // "300".
                     if (AppVersion != null)
                     {
-                        if (UsbComm.GetDeviceMode() == UsbComm.DeviceMode.BOOTLOADER)
+                        if (UsbComm.GetDeviceMode() == UsbComm.DeviceMode.BOOTLOADER && newBlMsgStructRx)
                         {
                             currVersion = new UTF8Encoding().GetString(AppVersion);
                         }
                         else if (AppVersion.Length == 3)
                         {
                             currVersion = String.Format("{0:D2}.{1:D2}.{2:D2}", AppVersion[0], AppVersion[1], AppVersion[2]);
+                        }
+                        else if (AppVersion.Length == 1)
+                        {
+                            currVersion = String.Format("{0}", AppVersion[0]);
                         }
                         else
                         {
