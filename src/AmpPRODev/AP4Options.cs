@@ -1117,10 +1117,12 @@ namespace AmpPRODev
                     // sent as the byte.
                     payload[0] = (byte)(EqFreq)value;
                     // The bass command always carries frequency and Q together, so the Q half is
-                    // taken from the last value received from the amp. If no bass reply has
-                    // arrived yet, that field still holds its default of 0 (Q_INVALID) and 0 is
-                    // sent.
+                    // taken from the last value received from the amp or set here. If neither has
+                    // happened yet, that field still holds its default of 0 (Q_INVALID) and 0 is
+                    // sent. The frequency is kept, so a Q set before the amp echoes this one
+                    // carries it.
                     payload[1] = (byte)CurrentOptionValues.Eq3Band_Bass_Q;
+                    CurrentOptionValues.Eq3Band_Bass_Freq = (EqFreq)value;
 
                     pending_Tx_states.Eq3Band_Bass_Freq = true;
                     pending_Tx_change_count.Eq3Band_Bass_Freq++;
@@ -1129,11 +1131,12 @@ namespace AmpPRODev
                     break;
 
                 case AP4OptionsCommandKeys.AP4_BASS_Q_FACTOR_SET:
-                    // The frequency half is taken from the last received value, so changing Q
-                    // resends the current frequency unchanged. Before any bass reply it is 0
+                    // The frequency half is the last one received or set, so changing Q
+                    // resends the current frequency unchanged. Before either it is 0
                     // (FREQ_NONE).
                     payload[0] = (byte)CurrentOptionValues.Eq3Band_Bass_Freq;
                     payload[1] = (byte)(EqQFactor)value;
+                    CurrentOptionValues.Eq3Band_Bass_Q = (EqQFactor)value;
 
                     pending_Tx_states.Eq3Band_Bass_Q = true;
                     pending_Tx_change_count.Eq3Band_Bass_Q++;
@@ -1143,9 +1146,10 @@ namespace AmpPRODev
 
                 case AP4OptionsCommandKeys.AP4_MID_FREQ_SET:
                     payload[0] = (byte)(EqFreq)value;
-                    // The mid command carries the pair, so the Q half comes from the last received
-                    // mid Q, which is 0 until a reply arrives.
+                    // The mid command carries the pair, so the Q half comes from the last mid Q
+                    // received or set, which is 0 until then.
                     payload[1] = (byte)CurrentOptionValues.Eq3Band_Mid_Q;
+                    CurrentOptionValues.Eq3Band_Mid_Freq = (EqFreq)value;
 
                     pending_Tx_states.Eq3Band_Mid_Freq = true;
                     pending_Tx_change_count.Eq3Band_Mid_Freq++;
@@ -1153,10 +1157,11 @@ namespace AmpPRODev
                     SendMessage(0x0B, (byte)APCommandType.SET, payload, 0x02);
                     break;
                 case AP4OptionsCommandKeys.AP4_MID_Q_FACTOR_SET:
-                    // The frequency half comes from the last received mid frequency, which is 0
-                    // until a reply arrives.
+                    // The frequency half comes from the last mid frequency received or set,
+                    // which is 0 until then.
                     payload[0] = (byte)CurrentOptionValues.Eq3Band_Mid_Freq;
                     payload[1] = (byte)(EqQFactor)value;
+                    CurrentOptionValues.Eq3Band_Mid_Q = (EqQFactor)value;
 
                     pending_Tx_states.Eq3Band_Mid_Q = true;
                     pending_Tx_change_count.Eq3Band_Mid_Q++;
@@ -1167,8 +1172,9 @@ namespace AmpPRODev
                 case AP4OptionsCommandKeys.AP4_TREB_FREQ_SET:
                     payload[0] = (byte)(EqFreq)value;
                     // The treble command carries the pair, so the Q half comes from the last
-                    // received treble Q, which is 0 until a reply arrives.
+                    // treble Q received or set, which is 0 until then.
                     payload[1] = (byte)CurrentOptionValues.Eq3Band_Treb_Q;
+                    CurrentOptionValues.Eq3Band_Treb_Freq = (EqFreq)value;
 
                     pending_Tx_states.Eq3Band_Treb_Freq = true;
                     pending_Tx_change_count.Eq3Band_Treb_Freq++;
@@ -1176,10 +1182,11 @@ namespace AmpPRODev
                     SendMessage(0x0C, (byte)APCommandType.SET, payload, 0x02);
                     break;
                 case AP4OptionsCommandKeys.AP4_TREB_Q_FACTOR_SET:
-                    // The frequency half comes from the last received treble frequency, which is 0
-                    // until a reply arrives.
+                    // The frequency half comes from the last treble frequency received or set,
+                    // which is 0 until then.
                     payload[0] = (byte)CurrentOptionValues.Eq3Band_Treb_Freq;
                     payload[1] = (byte)(EqQFactor)value;
+                    CurrentOptionValues.Eq3Band_Treb_Q = (EqQFactor)value;
 
                     pending_Tx_states.Eq3Band_Treb_Q = true;
                     pending_Tx_change_count.Eq3Band_Treb_Q++;

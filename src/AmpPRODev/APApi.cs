@@ -347,8 +347,9 @@ namespace AmpPRODev
                 return;
             }
 
-            //send the package
-            USB.UsbComm.Send(payload);
+            //send the package: the first length bytes of the payload
+            System.Array.Copy(payload, package, length);
+            USB.UsbComm.Send(package);
         }
     }
 }

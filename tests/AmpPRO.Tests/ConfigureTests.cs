@@ -159,6 +159,21 @@ namespace AmpPRO.Tests
         }
 
         [Fact]
+        public void AQSetBeforeTheEchoCarriesTheFrequencyJustSet()
+        {
+            Configure(0x80, 0x00, 4);
+            DeviceSends(0xAB, 0x0A, 0x00, 0x02, 2, 3);
+            WaitUntil(() => !device.Get_Rx_PendingState(Mod, (int)Opt.EQ_3BAND_BASS_F));
+
+            device.SetValue(Mod, (int)Opt.EQ_3BAND_BASS_F + 1, AP4Options.EqFreq.FREQ_100HZ);
+            device.SetValue(Mod, (int)Opt.EQ_3BAND_BASS_Q + 1, AP4Options.EqQFactor.Q_2P0);
+
+            WaitUntil(() => USBDriver.SentToDevice(ApplicationPath).Count == 7);
+            Assert.Equal(new byte[] { 0xAB, 0x0A, 0x01, 0x02, (byte)AP4Options.EqFreq.FREQ_100HZ, (byte)AP4Options.EqQFactor.Q_2P0 },
+                SentFrames(ApplicationPath, 6)[6]);
+        }
+
+        [Fact]
         public void ADisconnectRemovesTheModuleAndABootloaderBringsNone()
         {
             Connect(ApplicationPath);
