@@ -135,10 +135,12 @@ namespace USB
 
         /// <summary>
         /// Clears both lists, then briefly opens each match to read its serial. Afterwards
-        /// deviceNumber and devicePath hold the last match. Returns the number of matches.
+        /// deviceNumber and devicePath hold the last match. Returns the number of matches. The
+        /// count uses its own driver, so the handle of a device connected here stays open.
         /// </summary>
         public int detectNumberOfDevices(string VID, string PID, List<string> serialList, List<int> deviceNumberList)
         {
+            USBDriver usbDriver = new USBDriver();
             deviceNumber = 0;
             devicePath = string.Empty;
             usbDriver.CT_HidGuid();
@@ -210,6 +212,7 @@ namespace USB
         /// </summary>
         public bool detectDevice(int deviceNumber)
         {
+            forceDisconnect();
             devicePath = string.Empty;
             usbDriver.CT_HidGuid();
             usbDriver.CT_SetupDiGetClassDevs();
@@ -270,6 +273,7 @@ namespace USB
         /// </summary>
         public bool detectDevice(string VID, string PID, string serial)
         {
+            forceDisconnect();
             bool deviceExists = false;
             deviceNumber = 0;
             devicePath = string.Empty;
@@ -294,7 +298,7 @@ namespace USB
                 /* call with required length (as returned by above call) */
                 usbDriver.CT_SetupDiGetDeviceInterfaceDetailx(ref bufferSizeReq, bufferSize);
 
-                string deviceString = vendorID + "&" + productID;
+                string deviceString = VID + "&" + PID;
 
                 if (usbDriver.DevicePathName.IndexOf(deviceString) > 0)
                 {
@@ -341,6 +345,7 @@ namespace USB
         /// </summary>
         public bool detectDevice()
         {
+            forceDisconnect();
             deviceNumber = 0;
             devicePath = string.Empty;
             usbDriver.CT_HidGuid();
@@ -400,9 +405,11 @@ namespace USB
         }
 
         /// <summary>
-        /// Only clears the flag, which makes writeData refuse to send.
+        /// Closes the connected handle and clears the flag, which makes writeData refuse to send.
         /// </summary>
         public void forceDisconnect() { 
+            if (deviceState)
+                usbDriver.CT_CloseHandle(usbDriver.HidHandle);
             setConnectionState(false);
         }
 

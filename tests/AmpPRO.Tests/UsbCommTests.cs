@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using USB;
 using Xunit;
@@ -82,6 +83,19 @@ namespace AmpPRO.Tests
 
             Assert.True(UsbComm.IsConnected());
             Assert.Equal(new[] { "0:01" }, Events);
+        }
+
+        [Fact]
+        public void CountingDevicesKeepsTheConnectedHandleWriting()
+        {
+            USBDriver.PlugIn(ApplicationPath);
+            USBHID hid = new USBHID("vid_04d8", "pid_010b");
+            Assert.True(hid.detectDevice());
+
+            Assert.Equal(1, hid.detectNumberOfDevices("vid_04d8", "pid_010b", new List<string>(), new List<int>()));
+
+            Assert.True(hid.writeData(new byte[] { 0xAB }));
+            Assert.Single(USBDriver.SentToDevice(ApplicationPath));
         }
 
         [Fact]
