@@ -59,7 +59,7 @@ namespace AmpPRO
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
-            var source = (HwndSource)HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+            var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
             source.AddHook(WndProc);
         }
 
@@ -195,7 +195,7 @@ namespace AmpPRO
                 // All side buttons go back to grey with black text before the pressed one is
                 // highlighted, so only one stays highlighted.
                 SetAllSideButtonsDefaultTextColor();
-                btn.Background = (Brush)FillBackground(bgImg_hover);
+                btn.Background = FillBackground(bgImg_hover);
                 btn.Foreground = (Brush)bc.ConvertFrom(TextColor);
                 // Routing follows the selected main page, not the button. About and Firmware
                 // always receive 1 whichever side button was pressed. Configure and Support
@@ -318,7 +318,7 @@ namespace AmpPRO
                     SideButtons[i].Content = sideButtons[i];
                     if (sideButtons.Length == 1)
                     {
-                        SideButtons[i].Background = (Brush)FillBackground(bgImg_hover);
+                        SideButtons[i].Background = FillBackground(bgImg_hover);
                         SideButtons[i].Foreground = (Brush)bc.ConvertFrom(TextColor);
                     }
                 }
@@ -353,8 +353,7 @@ namespace AmpPRO
         {
             // UriKind.Absolute means a relative path such as the "Resources\\..." strings used
             // elsewhere throws UriFormatException.
-            BitmapImage bmimg = new BitmapImage(new Uri(relativePath, UriKind.Absolute));
-            return bmimg;
+            return new BitmapImage(new Uri(relativePath, UriKind.Absolute));
         }
 
         #endregion
@@ -426,17 +425,17 @@ namespace AmpPRO
 
         private void SetAllSideButtonsDefaultTextColor()
         {
-            btnSideButton1.Background = (Brush)FillBackground(bgGreyImg);
+            btnSideButton1.Background = FillBackground(bgGreyImg);
             btnSideButton1.Foreground = System.Windows.Media.Brushes.Black;
-            btnSideButton2.Background = (Brush)FillBackground(bgGreyImg);
+            btnSideButton2.Background = FillBackground(bgGreyImg);
             btnSideButton2.Foreground = System.Windows.Media.Brushes.Black;
-            btnSideButton3.Background = (Brush)FillBackground(bgGreyImg);
+            btnSideButton3.Background = FillBackground(bgGreyImg);
             btnSideButton3.Foreground = System.Windows.Media.Brushes.Black;
-            btnSideButton4.Background = (Brush)FillBackground(bgGreyImg);
+            btnSideButton4.Background = FillBackground(bgGreyImg);
             btnSideButton4.Foreground = System.Windows.Media.Brushes.Black;
-            btnSideButton5.Background = (Brush)FillBackground(bgGreyImg);
+            btnSideButton5.Background = FillBackground(bgGreyImg);
             btnSideButton5.Foreground = System.Windows.Media.Brushes.Black;
-            btnSideButton6.Background = (Brush)FillBackground(bgGreyImg);
+            btnSideButton6.Background = FillBackground(bgGreyImg);
             btnSideButton6.Foreground = System.Windows.Media.Brushes.Black;
         }
 
@@ -456,10 +455,10 @@ namespace AmpPRO
             // other three are reset.
             if (win == MainWindows.Configure)
             {
-                btnConfigure.Background = (Brush)FillBackground(configureHoverImage);
-                btnFirmware.Background = (Brush)FillBackground(firmwareImage);
-                btnAbout.Background = (Brush)FillBackground(aboutImage);
-                btnSupport.Background = (Brush)FillBackground(supportImage);
+                btnConfigure.Background = FillBackground(configureHoverImage);
+                btnFirmware.Background = FillBackground(firmwareImage);
+                btnAbout.Background = FillBackground(aboutImage);
+                btnSupport.Background = FillBackground(supportImage);
 
                 lblConfigure.Foreground = (Brush)bc.ConvertFrom(TextColor);
                 lblFirmware.Foreground = System.Windows.Media.Brushes.Black;
@@ -470,10 +469,10 @@ namespace AmpPRO
             }
             else if (win == MainWindows.Firmware)
             {
-                btnConfigure.Background = (Brush)FillBackground(configureImage);
-                btnFirmware.Background = (Brush)FillBackground(firmwareHoverImage);
-                btnAbout.Background = (Brush)FillBackground(aboutImage);
-                btnSupport.Background = (Brush)FillBackground(supportImage);
+                btnConfigure.Background = FillBackground(configureImage);
+                btnFirmware.Background = FillBackground(firmwareHoverImage);
+                btnAbout.Background = FillBackground(aboutImage);
+                btnSupport.Background = FillBackground(supportImage);
 
                 lblConfigure.Foreground = System.Windows.Media.Brushes.Black;
                 lblFirmware.Foreground = (Brush)bc.ConvertFrom(TextColor);
@@ -482,10 +481,10 @@ namespace AmpPRO
             }
             else if (win == MainWindows.About)
             {
-                btnAbout.Background = (Brush)FillBackground(aboutHoverImage);
-                btnFirmware.Background = (Brush)FillBackground(firmwareImage);
-                btnConfigure.Background = (Brush)FillBackground(configureImage);
-                btnSupport.Background = (Brush)FillBackground(supportImage);
+                btnAbout.Background = FillBackground(aboutHoverImage);
+                btnFirmware.Background = FillBackground(firmwareImage);
+                btnConfigure.Background = FillBackground(configureImage);
+                btnSupport.Background = FillBackground(supportImage);
 
                 lblAbout.Foreground = (Brush)bc.ConvertFrom(TextColor);
                 lblConfigure.Foreground = System.Windows.Media.Brushes.Black;
@@ -495,10 +494,10 @@ namespace AmpPRO
             }
             else if (win == MainWindows.Support)
             {
-                btnConfigure.Background = (Brush)FillBackground(configureImage);
-                btnFirmware.Background = (Brush)FillBackground(firmwareImage);
-                btnAbout.Background = (Brush)FillBackground(aboutImage);
-                btnSupport.Background = (Brush)FillBackground(supportHoverImage);
+                btnConfigure.Background = FillBackground(configureImage);
+                btnFirmware.Background = FillBackground(firmwareImage);
+                btnAbout.Background = FillBackground(aboutImage);
+                btnSupport.Background = FillBackground(supportHoverImage);
 
                 lblSupport.Foreground = (Brush)bc.ConvertFrom(TextColor);
                 lblAbout.Foreground = System.Windows.Media.Brushes.Black;

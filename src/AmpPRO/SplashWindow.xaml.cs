@@ -22,8 +22,8 @@ namespace AmpPRO
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            (splashimage).Source = new BitmapImage(new Uri(@"Images/Splash.jpg", UriKind.Relative));
-            (splashimage).Stretch = Stretch.Fill;
+            splashimage.Source = new BitmapImage(new Uri(@"Images/Splash.jpg", UriKind.Relative));
+            splashimage.Stretch = Stretch.Fill;
         }
     }
 }
