@@ -121,10 +121,10 @@ namespace AmpPRODev
         private enum enumOptionsControlCmd
         {
             /// <summary>
-            /// These are implicitly numbered 0 to 16 in declaration order, and the hex literals
-            /// passed to SendMessage mirror those positions (MIN_VOL_PERCENT is 0x02 up to
-            /// REAR_CHIME_VOLUME_ADJUST_PERCENT at 0x10). Reordering or inserting a member shifts
-            /// how replies are decoded without changing what is sent.
+            /// These are implicitly numbered 0 to 16 in declaration order, and those numbers are
+            /// the command bytes sent and decoded (MIN_VOL_PERCENT is 0x02 up to
+            /// REAR_CHIME_VOLUME_ADJUST_PERCENT at 0x10), so reordering or inserting a member
+            /// changes the protocol.
             /// </summary>
             CMD__NAK,
             CMD__CONFIGURATION, 
@@ -250,7 +250,7 @@ namespace AmpPRODev
 
             // Configuration GET with no payload, giving the frame AB 01 02 00. Its reply arrives
             // in Receive as CMD__CONFIGURATION and triggers the per-option reads.
-            SendMessage(0x01, (byte)APCommandType.GET, null, 0x00);
+            SendMessage((byte)enumOptionsControlCmd.CMD__CONFIGURATION, (byte)APCommandType.GET, null, 0x00);
         }
 
         //Receive method to process data
@@ -304,61 +304,61 @@ namespace AmpPRODev
                             // straight away finds it set and clears it, instead of being counted
                             // against a sent change.
                             pending_Rx_states.Min_Volume_Percent = true;
-                            SendMessage(0x02, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__MIN_VOL_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
                         
                         if (ConfigsAvail.ChimeVolPercentAvail)
                         {
                             pending_Rx_states.Chime_Volume_Percent = true;
-                            SendMessage(0x03, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__CHIME_VOL_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
                         
                         if (ConfigsAvail.AudioOverlayPercentAvail)
                         {
                             pending_Rx_states.Audio_Overlay_Percent = true;
-                            SendMessage(0x04, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__AUDIO_OVERLAY_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         if (ConfigsAvail.RearChimeRetentionAvail)
                         {
                             pending_Rx_states.Rear_Chimes_Enabled = true;
-                            SendMessage(0x05, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__REAR_CHIME_RETENTION, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         if (ConfigsAvail.FrontChimeRetentionAvail)
                         {
                             pending_Rx_states.Front_Chimes_Enabled = true;
-                            SendMessage(0x06, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__FRONT_CHIME_RETENTION, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         if (ConfigsAvail.ChimeRetentionAvail)
                         {
                             pending_Rx_states.Chimes_Enabled = true;
-                            SendMessage(0x07, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__CHIME_RETENTION, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         if (ConfigsAvail.VoiceRetentionAvail)
                         {
                             pending_Rx_states.Voice_Retention_Enabled = true;
-                            SendMessage(0x08, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__VOICE_RETENTION, (byte)APCommandType.GET, null, 0x00);
                         }
                         
                         if (ConfigsAvail.HandsFreeVolumeAvail)
                         {
                             pending_Rx_states.HandsFreeVolume_adjust_Percent = true;
-                            SendMessage(0x0E, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__HANDSFREE_VOLUME_ADJUST_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
                         
                         if (ConfigsAvail.FrontChimeVolumePercentAvail)
                         {
                             pending_Rx_states.FrontChimeVolume_adjust_Percent = true;
-                            SendMessage(0x0F, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__FRONT_CHIME_VOLUME_ADJUST_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         if (ConfigsAvail.RearChimeVolumePercentAvail)
                         {
                             pending_Rx_states.RearChimeVolume_adjust_Percent = true;
-                            SendMessage(0x10, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__REAR_CHIME_VOLUME_ADJUST_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         //Now we send the EQ detail only if available
@@ -376,10 +376,10 @@ namespace AmpPRODev
                             pending_Rx_states.Eq3Band_Treb_Freq = true;
                             pending_Rx_states.Eq3Band_Treb_Q = true;
 
-                            SendMessage(0x09, (byte)APCommandType.GET, null, 0x00);
-                            SendMessage(0x0A, (byte)APCommandType.GET, null, 0x00);
-                            SendMessage(0x0B, (byte)APCommandType.GET, null, 0x00);
-                            SendMessage(0x0C, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_ENABLED, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_BASS_SETTINGS, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_MID_SETTINGS, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_TREB_SETTINGS, (byte)APCommandType.GET, null, 0x00);
                         }
                         //EQ 2 Band
                         else if (ConfigsAvail.eq2BandAvail)
@@ -393,21 +393,22 @@ namespace AmpPRODev
                             pending_Rx_states.Eq3Band_Treb_Freq = true;
                             pending_Rx_states.Eq3Band_Treb_Q = true;
                             
-                            SendMessage(0x09, (byte)APCommandType.GET, null, 0x00);
-                            SendMessage(0x0A, (byte)APCommandType.GET, null, 0x00);
-                            SendMessage(0x0C, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_ENABLED, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_BASS_SETTINGS, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_TREB_SETTINGS, (byte)APCommandType.GET, null, 0x00);
                         }
                         //EQ 1 Band
                         else if (ConfigsAvail.eq1BandAvail)
                         {
                             // The 1-band variant reads only the enable state and bass. The Eq3Band
-                            // fields and the 0x09 command are shared by all three EQ variants.
+                            // fields and the CMD__3BAND_EQ_ENABLED command are shared by all three
+                            // EQ variants.
                             pending_Rx_states.Eq3Band_Enabled = true;
                             pending_Rx_states.Eq3Band_Bass_Freq = true;
                             pending_Rx_states.Eq3Band_Bass_Q = true;
 
-                            SendMessage(0x09, (byte)APCommandType.GET, null, 0x00);
-                            SendMessage(0x0A, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_ENABLED, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_BASS_SETTINGS, (byte)APCommandType.GET, null, 0x00);
                         }
                         
                         // The center channel read is sent after the EQ reads regardless of which
@@ -415,7 +416,7 @@ namespace AmpPRODev
                         if (ConfigsAvail.CenterChVolumePercentAvail)
                         {
                             pending_Rx_states.Center_Channel_Volume_Percent = true;
-                            SendMessage(0x0D, (byte)APCommandType.GET, null, 0x00);
+                            SendMessage((byte)enumOptionsControlCmd.CMD__CENTER_CH_VOL_PERCENT, (byte)APCommandType.GET, null, 0x00);
                         }
 
                         
@@ -878,81 +879,81 @@ namespace AmpPRODev
             switch(key)
             {
                 case AP4OptionsCommandKeys.AP4_MIN_VOL_PERCENT_GET:
-                    r = (object)CurrentOptionValues.Min_Volume_Percent;
+                    r = CurrentOptionValues.Min_Volume_Percent;
                     break;
                 case AP4OptionsCommandKeys.AP4_CHIME_VOL_PERCENT_GET:
-                    r = (object)CurrentOptionValues.Chime_Volume_Percent;
+                    r = CurrentOptionValues.Chime_Volume_Percent;
                     break;
                 case AP4OptionsCommandKeys.AP4_AUDIO_OVERLAY_PERCENT_GET:
-                    r = (object)CurrentOptionValues.Audio_Overlay_Percent;
+                    r = CurrentOptionValues.Audio_Overlay_Percent;
                     break;
                 case AP4OptionsCommandKeys.AP4_FRONT_CHIME_ENABLE_GET:
-                    r = (object)CurrentOptionValues.Front_Chimes_Enabled;
+                    r = CurrentOptionValues.Front_Chimes_Enabled;
                     break;
                 case AP4OptionsCommandKeys.AP4_REAR_CHIME_ENABLE_GET:
-                    r = (object)CurrentOptionValues.Rear_Chimes_Enabled;
+                    r = CurrentOptionValues.Rear_Chimes_Enabled;
                     break;
                 case AP4OptionsCommandKeys.AP4_VOICE_RETENTION_ENABLE_GET:
-                    r = (object)CurrentOptionValues.Voice_Retention_Enabled;
+                    r = CurrentOptionValues.Voice_Retention_Enabled;
                     break;
                 case AP4OptionsCommandKeys.AP4_CHIMES_ENABLE_GET:
-                    r = (object)CurrentOptionValues.Chimes_Enabled;
+                    r = CurrentOptionValues.Chimes_Enabled;
                     break;
                 case AP4OptionsCommandKeys.AP4_3BEQ_ENABLE_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Enabled;
+                    r = CurrentOptionValues.Eq3Band_Enabled;
                     break;
                 case AP4OptionsCommandKeys.AP4_BASS_FREQ_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Bass_Freq;
+                    r = CurrentOptionValues.Eq3Band_Bass_Freq;
                     break;
                 case AP4OptionsCommandKeys.AP4_BASS_Q_FACTOR_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Bass_Q;
+                    r = CurrentOptionValues.Eq3Band_Bass_Q;
                     break;
                 case AP4OptionsCommandKeys.AP4_MID_FREQ_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Mid_Freq;
+                    r = CurrentOptionValues.Eq3Band_Mid_Freq;
                     break;
                 case AP4OptionsCommandKeys.AP4_MID_Q_FACTOR_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Mid_Q;
+                    r = CurrentOptionValues.Eq3Band_Mid_Q;
                     break;
                 case AP4OptionsCommandKeys.AP4_TREB_FREQ_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Treb_Freq;
+                    r = CurrentOptionValues.Eq3Band_Treb_Freq;
                     break;
                 case AP4OptionsCommandKeys.AP4_TREB_Q_FACTOR_GET:
-                    r = (object)CurrentOptionValues.Eq3Band_Treb_Q;
+                    r = CurrentOptionValues.Eq3Band_Treb_Q;
                     break;
                 case AP4OptionsCommandKeys.AP4_CENTER_CHANNEL_VOLUME_PERCENT_GET:
-                    r = (object)CurrentOptionValues.Center_Channel_Volume_Percent;
+                    r = CurrentOptionValues.Center_Channel_Volume_Percent;
                     break;
                 case AP4OptionsCommandKeys.AP4_HANDSFREE_VOLUME_ADJUST_GET:
-                    r = (object)CurrentOptionValues.HandsFreeVolume_adjust_Percent;
+                    r = CurrentOptionValues.HandsFreeVolume_adjust_Percent;
                     break;
                 case AP4OptionsCommandKeys.AP4_FRONT_CHIME_VOLUME_ADJUST_GET:
-                    r = (object)CurrentOptionValues.FrontChimeVolume_adjust_Percent;
+                    r = CurrentOptionValues.FrontChimeVolume_adjust_Percent;
                     break;
                 case AP4OptionsCommandKeys.AP4_REAR_CHIME_VOLUME_ADJUST_GET:
-                    r = (object)CurrentOptionValues.RearChimeVolume_adjust_Percent;
+                    r = CurrentOptionValues.RearChimeVolume_adjust_Percent;
                     break;
                     
                 //Advanced controls 
                 case AP4OptionsCommandKeys.AP4_MIN_VOL_PERCENT_AVAIL:
-                    r = (object)ConfigsAvail.MinVolPercentAvail;
+                    r = ConfigsAvail.MinVolPercentAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_CHIME_VOL_PERCENT_AVAIL:
-                    r = (object)ConfigsAvail.ChimeVolPercentAvail;
+                    r = ConfigsAvail.ChimeVolPercentAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_AUDIO_OVERLAY_PERCENT_AVAIL:
-                    r = (object)ConfigsAvail.AudioOverlayPercentAvail;
+                    r = ConfigsAvail.AudioOverlayPercentAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_FRONT_CHIME_RETENTION_AVAIL:
-                    r = (object)ConfigsAvail.FrontChimeRetentionAvail;
+                    r = ConfigsAvail.FrontChimeRetentionAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_REAR_CHIME_RETENTION_AVAIL:
-                    r = (object)ConfigsAvail.RearChimeRetentionAvail;
+                    r = ConfigsAvail.RearChimeRetentionAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_CHIME_RETENTION_AVAIL:
-                    r = (object)ConfigsAvail.ChimeRetentionAvail;
+                    r = ConfigsAvail.ChimeRetentionAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_VOICE_RETENTION_AVAIL:
-                    r = (object)ConfigsAvail.VoiceRetentionAvail;
+                    r = ConfigsAvail.VoiceRetentionAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_EQ_AVAIL:
                     // AP4_EQ_AVAIL is true if any of the 3-band, 2-band or 1-band variants was
@@ -963,16 +964,16 @@ namespace AmpPRODev
                         r = false;
                     break;
                 case AP4OptionsCommandKeys.AP4_3BAND_EQ_AVAIL:
-                    r = (object)ConfigsAvail.eq3BandAvail;
+                    r = ConfigsAvail.eq3BandAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_2BAND_EQ_AVAIL:
-                    r = (object)ConfigsAvail.eq2BandAvail;
+                    r = ConfigsAvail.eq2BandAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_1BAND_EQ_AVAIL:
-                    r = (object)ConfigsAvail.eq1BandAvail;
+                    r = ConfigsAvail.eq1BandAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_CENTER_CHANNEL_VOL_PERCENT_AVAIL:
-                    r = (object)ConfigsAvail.CenterChVolumePercentAvail;
+                    r = ConfigsAvail.CenterChVolumePercentAvail;
                     break;
 
 
@@ -981,43 +982,43 @@ namespace AmpPRODev
                 case AP4OptionsCommandKeys.AP4_GET_AVAIL_BASS_FREQ:
                      var possible_bass_freqs = new EqFreq[]
                      {EqFreq.FREQ_60HZ,EqFreq.FREQ_80HZ,EqFreq.FREQ_100HZ,EqFreq.FREQ_120HZ};
-                     r = (object)possible_bass_freqs;
+                     r = possible_bass_freqs;
                     break;
                 case AP4OptionsCommandKeys.AP4_GET_AVAIL_MID_FREQ:
                      var possible_mid_freqs = new EqFreq[]
                      {EqFreq.FREQ_500HZ,EqFreq.FREQ_1000HZ,EqFreq.FREQ_1500HZ,EqFreq.FREQ_2500HZ};
-                     r = (object)possible_mid_freqs;
+                     r = possible_mid_freqs;
                     break;
                 case AP4OptionsCommandKeys.AP4_GET_AVAIL_TREB_FREQ:
                      var possible_treb_freqs = new EqFreq[]
                      {EqFreq.FREQ_7500HZ,EqFreq.FREQ_10000HZ,EqFreq.FREQ_12500HZ,EqFreq.FREQ_15000HZ};
-                     r = (object)possible_treb_freqs;
+                     r = possible_treb_freqs;
                     break;
                 case AP4OptionsCommandKeys.AP4_GET_AVAIL_BASS_Q:
                      var possible_bass_q_factors = new EqQFactor[]
                      {EqQFactor.Q_0P5,EqQFactor.Q_1P0,EqQFactor.Q_1P5,EqQFactor.Q_2P0};
-                     r = (object)possible_bass_q_factors;
+                     r = possible_bass_q_factors;
                     break;
                 case AP4OptionsCommandKeys.AP4_GET_AVAIL_MID_Q:
                     var possible_mid_q_factors = new EqQFactor[]
                      {EqQFactor.Q_0P75,EqQFactor.Q_1P0,EqQFactor.Q_1P25,EqQFactor.Q_1P5};
-                     r = (object)possible_mid_q_factors;
+                     r = possible_mid_q_factors;
                     break;
                 // Treble offers only two Q choices, unlike the four for bass and mid.
                 case AP4OptionsCommandKeys.AP4_GET_AVAIL_TREB_Q:
                      var possible_treb_q_factors = new EqQFactor[]
                      {EqQFactor.Q_0P75,EqQFactor.Q_1P25};
-                     r = (object)possible_treb_q_factors;
+                     r = possible_treb_q_factors;
                     break;
                 
                 case AP4OptionsCommandKeys.AP4_HANDSFREE_VOLUME_ADJUST_AVAIL:
-                    r = (object)ConfigsAvail.HandsFreeVolumeAvail;
+                    r = ConfigsAvail.HandsFreeVolumeAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_FRONT_CHIME_VOLUME_ADJUST_AVAIL:
-                    r = (object)ConfigsAvail.FrontChimeVolumePercentAvail;
+                    r = ConfigsAvail.FrontChimeVolumePercentAvail;
                     break;
                 case AP4OptionsCommandKeys.AP4_REAR_CHIME_VOLUME_ADJUST_AVAIL:
-                    r = (object)ConfigsAvail.RearChimeVolumePercentAvail;
+                    r = ConfigsAvail.RearChimeVolumePercentAvail;
                     break;
             }
             
@@ -1044,7 +1045,7 @@ namespace AmpPRODev
                     pending_Tx_states.Min_Volume_Percent = true;
                     pending_Tx_change_count.Min_Volume_Percent++;
 
-                    SendMessage(0x02, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__MIN_VOL_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_CHIME_VOL_PERCENT_SET:
@@ -1053,7 +1054,7 @@ namespace AmpPRODev
                     pending_Tx_states.Chime_Volume_Percent = true;
                     pending_Tx_change_count.Chime_Volume_Percent++;
 
-                    SendMessage(0x03, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__CHIME_VOL_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_AUDIO_OVERLAY_PERCENT_SET:
@@ -1062,7 +1063,7 @@ namespace AmpPRODev
                     pending_Tx_states.Audio_Overlay_Percent = true;
                     pending_Tx_change_count.Audio_Overlay_Percent++;
 
-                    SendMessage(0x04, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__AUDIO_OVERLAY_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
                 
                 case AP4OptionsCommandKeys.AP4_REAR_CHIME_ENABLE_SET:
@@ -1073,7 +1074,7 @@ namespace AmpPRODev
                     pending_Tx_states.Rear_Chimes_Enabled = true;
                     pending_Tx_change_count.Rear_Chimes_Enabled++;
 
-                    SendMessage(0x05, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__REAR_CHIME_RETENTION, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_FRONT_CHIME_ENABLE_SET:
@@ -1082,7 +1083,7 @@ namespace AmpPRODev
                     pending_Tx_states.Front_Chimes_Enabled = true;
                     pending_Tx_change_count.Front_Chimes_Enabled++;
 
-                    SendMessage(0x06, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__FRONT_CHIME_RETENTION, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_CHIMES_ENABLE_SET:
@@ -1091,7 +1092,7 @@ namespace AmpPRODev
                     pending_Tx_states.Chimes_Enabled = true;
                     pending_Tx_change_count.Chimes_Enabled++;
 
-                    SendMessage(0x07, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__CHIME_RETENTION, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_VOICE_RETENTION_ENABLE_SET:
@@ -1100,7 +1101,7 @@ namespace AmpPRODev
                     pending_Tx_states.Voice_Retention_Enabled = true;
                     pending_Tx_change_count.Voice_Retention_Enabled++;
 
-                    SendMessage(0x08, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__VOICE_RETENTION, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_3BEQ_ENABLE_SET:
@@ -1109,7 +1110,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Enabled = true;
                     pending_Tx_change_count.Eq3Band_Enabled++;
 
-                    SendMessage(0x09, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_ENABLED, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_BASS_FREQ_SET:
@@ -1127,7 +1128,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Bass_Freq = true;
                     pending_Tx_change_count.Eq3Band_Bass_Freq++;
 
-                    SendMessage(0x0A, (byte)APCommandType.SET, payload, 0x02);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_BASS_SETTINGS, (byte)APCommandType.SET, payload, 0x02);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_BASS_Q_FACTOR_SET:
@@ -1141,7 +1142,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Bass_Q = true;
                     pending_Tx_change_count.Eq3Band_Bass_Q++;
 
-                    SendMessage(0x0A, (byte)APCommandType.SET, payload, 0x02);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_BASS_SETTINGS, (byte)APCommandType.SET, payload, 0x02);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_MID_FREQ_SET:
@@ -1154,7 +1155,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Mid_Freq = true;
                     pending_Tx_change_count.Eq3Band_Mid_Freq++;
 
-                    SendMessage(0x0B, (byte)APCommandType.SET, payload, 0x02);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_MID_SETTINGS, (byte)APCommandType.SET, payload, 0x02);
                     break;
                 case AP4OptionsCommandKeys.AP4_MID_Q_FACTOR_SET:
                     // The frequency half comes from the last mid frequency received or set,
@@ -1166,7 +1167,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Mid_Q = true;
                     pending_Tx_change_count.Eq3Band_Mid_Q++;
 
-                    SendMessage(0x0B, (byte)APCommandType.SET, payload, 0x02);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_MID_SETTINGS, (byte)APCommandType.SET, payload, 0x02);
                     break;
                 
                 case AP4OptionsCommandKeys.AP4_TREB_FREQ_SET:
@@ -1179,7 +1180,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Treb_Freq = true;
                     pending_Tx_change_count.Eq3Band_Treb_Freq++;
 
-                    SendMessage(0x0C, (byte)APCommandType.SET, payload, 0x02);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_TREB_SETTINGS, (byte)APCommandType.SET, payload, 0x02);
                     break;
                 case AP4OptionsCommandKeys.AP4_TREB_Q_FACTOR_SET:
                     // The frequency half comes from the last treble frequency received or set,
@@ -1191,7 +1192,7 @@ namespace AmpPRODev
                     pending_Tx_states.Eq3Band_Treb_Q = true;
                     pending_Tx_change_count.Eq3Band_Treb_Q++;
 
-                    SendMessage(0x0C, (byte)APCommandType.SET, payload, 0x02);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__3BAND_EQ_TREB_SETTINGS, (byte)APCommandType.SET, payload, 0x02);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_CENTER_CHANNEL_VOLUME_PERCENT_SET:
@@ -1200,7 +1201,7 @@ namespace AmpPRODev
                     pending_Tx_states.Center_Channel_Volume_Percent = true;
                     pending_Tx_change_count.Center_Channel_Volume_Percent++;
 
-                    SendMessage(0x0D, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__CENTER_CH_VOL_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_HANDSFREE_VOLUME_ADJUST_SET:
@@ -1209,7 +1210,7 @@ namespace AmpPRODev
                     pending_Tx_states.HandsFreeVolume_adjust_Percent = true;
                     pending_Tx_change_count.HandsFreeVolume_adjust_Percent++;
 
-                    SendMessage(0x0E, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__HANDSFREE_VOLUME_ADJUST_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_FRONT_CHIME_VOLUME_ADJUST_SET:
@@ -1218,7 +1219,7 @@ namespace AmpPRODev
                     pending_Tx_states.FrontChimeVolume_adjust_Percent = true;
                     pending_Tx_change_count.FrontChimeVolume_adjust_Percent++;
 
-                    SendMessage(0x0F, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__FRONT_CHIME_VOLUME_ADJUST_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
                 case AP4OptionsCommandKeys.AP4_REAR_CHIME_VOLUME_ADJUST_SET:
@@ -1227,7 +1228,7 @@ namespace AmpPRODev
                     pending_Tx_states.RearChimeVolume_adjust_Percent = true;
                     pending_Tx_change_count.RearChimeVolume_adjust_Percent++;
 
-                    SendMessage(0x10, (byte)APCommandType.SET, payload, 0x01);
+                    SendMessage((byte)enumOptionsControlCmd.CMD__REAR_CHIME_VOLUME_ADJUST_PERCENT, (byte)APCommandType.SET, payload, 0x01);
                     break;
 
             }
@@ -1422,10 +1423,9 @@ namespace AmpPRODev
         {
 
             bool all_states_clear = true;
-            var temp_type = typeof(PendingStates); // you loop on the type and an instance
             // This scans every instance field of PendingStates and casts each to bool. A non-bool
             // field added to that struct would throw InvalidCastException here.
-            var fields = temp_type.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            var fields = typeof(PendingStates).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
 
             foreach (var prop in fields)
             {
@@ -1444,11 +1444,9 @@ namespace AmpPRODev
         public bool check_if_all_pending_TX_complete()
         {
             bool all_states_clear = true;
-            var temp_type = typeof(PendingStates); // you loop on the type and an instance
-
             // Same scan as the Rx check. The same rule holds: PendingStates may contain only bool
             // fields.
-            var fields = temp_type.GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            var fields = typeof(PendingStates).GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
 
             foreach (var prop in fields)
             {
