@@ -98,7 +98,7 @@ namespace AmpPRODev
 
             UiUpdate += update;
 
-            USB.UsbComm usbcomm = new USB.UsbComm(UsbUpdate);
+            new USB.UsbComm(UsbUpdate);
 
             // Handles a device that was attached before the USB callback existed; no event is
             // waiting, so nothing is marked pending.
@@ -128,7 +128,7 @@ namespace AmpPRODev
 
             AvailModules = new System.Collections.Generic.List<APModules>();
 
-            USB.UsbComm usbcomm = new USB.UsbComm(UsbUpdate);
+            new USB.UsbComm(UsbUpdate);
 
             if (USB.UsbComm.IsConnected())
             {

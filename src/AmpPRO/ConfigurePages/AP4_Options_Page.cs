@@ -76,11 +76,11 @@ namespace AmpPRO.ConfigurePages
         }
 
         /// <summary>
-        /// A refresh requested by the page itself, passing 1, the value of USB_DATA_MSG.
+        /// A refresh requested by the page itself, passed as a USB_DATA_MSG.
         /// </summary>
         public void UpdateUI_UserAction()
         {
-            _update_UI_version2(1);
+            _update_UI_version2((byte)USB_event_Type.USB_DATA_MSG);
         }
 
         /// <summary>
@@ -126,12 +126,12 @@ namespace AmpPRO.ConfigurePages
                     Sld_MinVolPercent.Maximum = 20;
 
                     // Calculate the slider volume value.
-                    double sliderCenterChVol_double = (double)(tmpVal);
+                    double sliderMinVol_double = tmpVal;
                     // Device value 0..100 maps linearly onto -20..20 as v * 0.4 - 20. For example
                     // 0 gives -20, 50 gives 0, 75 gives 10 and 100 gives 20.
-                    sliderCenterChVol_double = sliderCenterChVol_double * (40 / 100.0);
-                    sliderCenterChVol_double -= 20;
-                    Sld_MinVolPercent.Value = sliderCenterChVol_double;   // slider value is set (may cause event to sent)
+                    sliderMinVol_double = sliderMinVol_double * (40 / 100.0);
+                    sliderMinVol_double -= 20;
+                    Sld_MinVolPercent.Value = sliderMinVol_double;   // slider value is set (may cause event to sent)
 
 
                     // Set visibilities and enabled states of the UI controls
@@ -156,7 +156,7 @@ namespace AmpPRO.ConfigurePages
                     // numeric type throws InvalidCastException. The same holds for every (byte)
                     // and (bool) cast of GetValue here.
                     byte sliderCenterChVol_tb = (byte)APDev.GetValue(mod, (byte)(AmpPRODevice.AP4_Options_value_enum.CENTER_CH_VOL));
-                    Sld_CenterChVol.Value = (double)(sliderCenterChVol_tb);
+                    Sld_CenterChVol.Value = sliderCenterChVol_tb;
 
                     DP_Center_CH.Visibility = System.Windows.Visibility.Visible;
                     DP_Center_CH.IsEnabled = true;
@@ -505,7 +505,7 @@ namespace AmpPRO.ConfigurePages
                     Sld_HandsFreeAdjustPercent.Maximum = 0;
 
                     // Calculate the slider volume value.
-                    double HandsfreeAdj_double = (double)(tmpVal);
+                    double HandsfreeAdj_double = tmpVal;
                     // Device value 0..100 maps onto -20..0 as v * 0.2 - 20. For example 0 gives
                     // -20, 50 gives -10 and 100 gives 0.
                     HandsfreeAdj_double = HandsfreeAdj_double * (20 / 100.0);

@@ -22,7 +22,7 @@ namespace AmpPRO.Pages
 
             Content = new BlankPage();
 
-            if (APDev.isModuleAvailable(AmpPRODevice.APModules. AP4OptionsMod))
+            if (APDev.isModuleAvailable(AmpPRODevice.APModules.AP4OptionsMod))
             {
                 if(AP4OptionsPage == null)
                 {
