@@ -11,6 +11,7 @@ using System.Windows.Shapes;
 
 using System.Windows.Threading;
 using USB;
+using USBCommands;
 using System.Reflection;
 
 namespace AmpPRO.Pages
@@ -126,9 +127,9 @@ namespace AmpPRO.Pages
                 else if (UsbComm.GetDeviceMode() == UsbComm.DeviceMode.BOOTLOADER)
                 {
                     if(UsbComm.GetConnectedPid() == "pid_0211")
-                        data[0] = 0xfb;
+                        data[0] = (byte)USBCommandsBootloader.GET_BOOTLOADER_VERSION_VER;
                     else
-                        data[0] = 0xfc;
+                        data[0] = (byte)USBCommandsBootloader.GET_APPLICATION_VERSION_VER;
                 }
 
                 // Both flags are reset before Send, because a reply can arrive before Send
@@ -552,7 +553,7 @@ namespace AmpPRO.Pages
         {
             switch (inData[0])
             {
-                case 0xf0:
+                case (byte)USBCommandsBootloader.GET_VERSIONS:
                     bool hasApp = true;
                     HardwareVersion = new byte[1];
                     SerialNumber = new byte[16];
@@ -588,18 +589,18 @@ namespace AmpPRO.Pages
                     // 0xf3 is sent only outside recovery mode, while no flash is running, and when
                     // an app name was found.
                     if (!RecoveryMode && !IsUpdating && hasApp)
-                        UsbComm.Send(new byte[] { 0xf3, 0x00 });
+                        UsbComm.Send(new byte[] { (byte)USBCommandsBootloader.RUN_APP, 0x00 });
 
                     if (UpdateDel != null)
                         UpdateDel();
                     break;
-                case 0xf6:
+                case (byte)USBCommandsBootloader.UNKNOWN_MSG:
                     // Only the first 0xf6 after a Refresh triggers the 0xf0 request. Receiving
                     // 0xfb or 0xfc also clears the flag, so any later 0xf6 is ignored.
                     if (lookForUnkwnMsg)
                     {
                         lookForUnkwnMsg = false;
-                        UsbComm.Send(new byte[] { 0xf0, 0x00 });
+                        UsbComm.Send(new byte[] { (byte)USBCommandsBootloader.GET_VERSIONS, 0x00 });
                     }
 
                     break;
@@ -607,7 +608,7 @@ namespace AmpPRO.Pages
                 // Version text is read from 16 bytes at index 4 and the name from 16 bytes at
                 // index 20. If the text is empty, the number in [3] is used instead. Unlike 0xfc,
                 // this reply never sends 0xf3.
-                case 0xfb:
+                case (byte)USBCommandsBootloader.GET_BOOTLOADER_VERSION_VER:
                     lookForUnkwnMsg = false;
                     newBlMsgStructRx = true;
                     string hVer = String.Format("{0}", inData[2]);
@@ -642,7 +643,7 @@ namespace AmpPRO.Pages
                     if (UpdateDel != null)
                         UpdateDel();
                     break;
-                case 0xfc:
+                case (byte)USBCommandsBootloader.GET_APPLICATION_VERSION_VER:
                     lookForUnkwnMsg = false;
                     newBlMsgStructRx = true;
                     bool hasDevApp = true;
@@ -681,7 +682,7 @@ namespace AmpPRO.Pages
                     }
 
                     if (!RecoveryMode && !IsUpdating && hasDevApp)
-                        UsbComm.Send(new byte[] { 0xf3, 0x00 });
+                        UsbComm.Send(new byte[] { (byte)USBCommandsBootloader.RUN_APP, 0x00 });
 
                     if (UpdateDel != null)
                         UpdateDel();
