@@ -6,6 +6,7 @@ using System.Windows;
 
 using System.ComponentModel;
 using System.IO;
+using USBCommands;
 
 namespace AmpPRO
 {
@@ -150,21 +151,21 @@ namespace AmpPRO
 
         private void parse_bootloader_msgs(byte[] inData)
         {
-            switch ((UsbCommands)inData[0])
+            switch ((USBCommandsBootloader)inData[0])
             {
-                case UsbCommands.USB_MSG_ERASE_CHIP_REPLY:
+                case USBCommandsBootloader.ERASE_CHIP:
                     EraseChipAck = inData[2];
                     this.EraseFlashAckSignal.Set();
                     break;
-                case UsbCommands.USB_MSG_SWITCH_APP:
+                case USBCommandsBootloader.FLASH_DATA_RET:
                     FlashDataAck = inData[2];
                     this.FlashDataAckSignal.Set();
                     break;
-                case UsbCommands.USB_MSG_DATA_FLASH_REPLY:
+                case USBCommandsBootloader.RUN_APP:
                     SwitchAppAck = inData[2];
                     this.SwitchAppAckSignal.Set();
                     break;
-                case UsbCommands.USB_MSG_SWITCH_APP_REPLY:
+                case USBCommandsBootloader.DECRYPT_FILE_INFO:
                     DecryptInfo = new byte[inData[1]];
                     Array.Copy(inData, 2, DecryptInfo, 0, DecryptInfo.Length);
                     FileInfo = true;
@@ -179,7 +180,7 @@ namespace AmpPRO
         {
             switch ((UsbCommands)inData[0])
             {
-                case (UsbCommands)7:
+                case (UsbCommands)USBCommandsSwapBitApplication.SYSTEM_RESET:
                     SwitchAppAck = inData[2];
                     this.SwitchAppAckSignal.Set();
                     break;
@@ -243,7 +244,6 @@ namespace AmpPRO
 
         private void ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            byte[] status = (byte[])e.UserState;
             if (UpdateStatusFunc != null)
             {
                 UpdateStatusFunc(StatusType.Progress, e.ProgressPercentage);
@@ -385,7 +385,7 @@ namespace AmpPRO
                 len -= num_bytes_read; //update with amount of data that was read in the line.
                 if (lineNumber % 150 == 0)
                 {
-                    worker.ReportProgress((int)(((double)(fs.Length - len) / (double)fs.Length) * 100));
+                    worker.ReportProgress((int)(((double)(fs.Length - len) / fs.Length) * 100));
                 }
             }
             fs.Close();
@@ -415,7 +415,7 @@ namespace AmpPRO
             }
             else
             {
-                little_buffer[0] = (byte)UsbCommands.USB_MSG_DATA_FLASH;
+                little_buffer[0] = (byte)USBCommandsBootloader.FLASH_DATA;
             }
             little_buffer[1] = flashLength;
             little_buffer[2] = lastChunk;
@@ -519,7 +519,7 @@ namespace AmpPRO
                     e.Result = CompleteStatus.FailedFlashDownload;
                     return;
                 }
-                worker.ReportProgress((int)(((double)(fs.Length - len) / (double)fs.Length) * 100));
+                worker.ReportProgress((int)(((double)(fs.Length - len) / fs.Length) * 100));
             }
             fs.Close();
 
@@ -544,7 +544,7 @@ namespace AmpPRO
             sendBuf[1] = 0;
             if (USB.UsbComm.GetDeviceMode() == USB.UsbComm.DeviceMode.BOOTLOADER)
             {
-                sendBuf[0] = (byte)UsbCommands.USB_MSG_DATA_FLASH_REPLY;
+                sendBuf[0] = (byte)USBCommandsBootloader.RUN_APP;
             }
             else if( USB.UsbComm.GetDeviceMode() == USB.UsbComm.DeviceMode.SWAP_BIT_APPLICATION)
             {
@@ -552,7 +552,7 @@ namespace AmpPRO
             }
             else if (USB.UsbComm.GetDeviceMode() == USB.UsbComm.DeviceMode.APPLICATION)
             {
-                sendBuf[0] = 7;
+                sendBuf[0] = (byte)USBCommandsApplication.SYSTEM_RESET;
             }
             SwitchAppAck = 0xFF;
             SwitchAppAckSignal.Reset();
@@ -583,7 +583,7 @@ namespace AmpPRO
             }
             else
             {
-                sendBuf[0] = (byte)UsbCommands.USB_MSG_ERASE_CHIP_REPLY;
+                sendBuf[0] = (byte)USBCommandsBootloader.ERASE_CHIP;
             }
             EraseFlashAckSignal.Reset();
             EraseChipAck = 0xFF;
@@ -630,8 +630,6 @@ namespace AmpPRO
 
         private byte SendFlashData(byte[] flashData, byte flashLength, byte lineNumber)
         {
-            byte[] rspBytes = new byte[3];
-
             byte[] little_buffer = new byte[flashLength + 2]; //new arrays are initialized to zero.
             if (USB.UsbComm.GetDeviceMode() == USB.UsbComm.DeviceMode.SWAP_BIT_APPLICATION)
             {
@@ -639,7 +637,7 @@ namespace AmpPRO
             }
             else
             {
-                little_buffer[0] = (byte)UsbCommands.USB_MSG_DATA_FLASH;
+                little_buffer[0] = (byte)USBCommandsBootloader.FLASH_DATA;
             }
             little_buffer[1] = flashLength;
             Array.Copy(flashData, 0, little_buffer, 2, flashLength);
@@ -739,8 +737,7 @@ namespace AmpPRO
             if (signatureverify)
             {
                 UpdateFileAppVersionStr = file.m_file_info.version_major.ToString() + "." + file.m_file_info.version_minor.ToString() + "." + file.m_file_info.version_revision.ToString() + "(+" + file.m_file_info.version_build_num.ToString() + ")";
-                string ApplicationNameStr = file.m_file_info.image_name;
-                Console.WriteLine("Application Name: " + ApplicationNameStr);
+                Console.WriteLine("Application Name: " + file.m_file_info.image_name);
             }
 
             fs.Position = 0;
@@ -757,7 +754,7 @@ namespace AmpPRO
 
             byte[] little_buff = new byte[64];
             little_buff[0] = USB.UsbComm.DeviceMode.BOOTLOADER==(USB.UsbComm.GetDeviceMode()) ?
-                (byte)UsbCommands.USB_MSG_SWITCH_APP_REPLY:(byte)UsbCommands.USB_MSG_DECRYPT_FILE_INFO;
+                (byte)USBCommandsBootloader.DECRYPT_FILE_INFO:(byte)UsbCommands.USB_MSG_DECRYPT_FILE_INFO;
             little_buff[1] = (byte)(1 + num_bytes_read);
             little_buff[2] = 0;
             Array.Copy(ReadBuffer,0,little_buff,3,num_bytes_read);
