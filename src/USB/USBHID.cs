@@ -440,7 +440,7 @@ namespace USB
                     while (i < bDataToWrite.Length)
                     {
                         byte[] usbPkt = new byte[bSize];
-                        usbPkt[0] = (byte)0; // unused report id
+                        usbPkt[0] = 0; // unused report id
                         for (int pktidx = 1; pktidx < usbPkt.Length; pktidx++)
                         {
                             if (i < bDataToWrite.Length)
@@ -450,7 +450,7 @@ namespace USB
                             }
                             else
                             {
-                                usbPkt[pktidx] = (byte)0;
+                                usbPkt[pktidx] = 0;
                             }
                         }
                         int numberOfBytesWritten = 0;
@@ -486,7 +486,7 @@ namespace USB
 
             bool rslt = false;
 
-            byte[] hostPkt = Enumerable.Repeat((byte)0, (byte)MAX_PKT_SZ).ToArray();
+            byte[] hostPkt = Enumerable.Repeat((byte)0, MAX_PKT_SZ).ToArray();
 
             // Send
             if (sendCmd != 0)
